@@ -146,7 +146,7 @@ namespace WebHostTools
         {
             try
             {
-                results = Query("SELECT Path FROM IIsWebVirtualDirSetting WHERE Name = \'" + EscapeWql(dirName) + "/" + EscapeWql(siteName) + "\'");
+                results = Query("SELECT Path FROM IIsWebVirtualDirSetting WHERE Name = \'" + EscapeWql(siteName) + "/" + EscapeWql(dirName) + "\'");
                 string path;
                 foreach (ManagementObject dir in results)
                 {
