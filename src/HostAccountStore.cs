@@ -199,6 +199,7 @@ namespace WebHostTools
                 RegistryKey listKey = Registry.LocalMachine.OpenSubKey(accountListKey);
                 foreach (string valueName in listKey.GetValueNames())
                 { if (valueName == accountName) { listKey.Close(); return false; } }
+                listKey.Close();
                 return true;
             }
             catch

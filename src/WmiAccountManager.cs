@@ -87,11 +87,13 @@ namespace WebHostTools
         {
             try
             {
-                ConnectClass("IIsWebServer");
+                ConnectClass("IIsWebService");
                 if (Exists(siteName)) return false;
                 inParams = managementClass.GetMethodParameters("CreateNewSite");
                 inParams["ServerComment"] = siteName;
-                inParams["ServerBindings"] = bindings;
+                ManagementObject binding = new ManagementClass(scope, new ManagementPath("ServerBinding"), null).CreateInstance();
+                binding["Port"] = bindings.ToString();
+                inParams["ServerBindings"] = new ManagementBaseObject[] { binding };
                 inParams["DefaultDoc"] = defaultDoc;
                 inParams["DocFooterURL"] = footerUrls;
                 inParams["DefaultDocFooter"] = defaultFooter;
@@ -111,7 +113,9 @@ namespace WebHostTools
                 foreach (ManagementObject site in results)
                 {
                     inParams = site.GetMethodParameters("Set");
-                    inParams["ServerBindings"] = bindings;
+                    ManagementObject binding = new ManagementClass(scope, new ManagementPath("ServerBinding"), null).CreateInstance();
+                    binding["Port"] = bindings.ToString();
+                    inParams["ServerBindings"] = new ManagementBaseObject[] { binding };
                     inParams["DefaultDoc"] = defaultDoc;
                     inParams["DocFooterURL"] = footerUrls;
                     inParams["DefaultDocFooter"] = defaultFooter;
@@ -223,7 +227,8 @@ namespace WebHostTools
             {
                 ConnectClass("IIsWebVirtualDir");
                 if (!Exists(siteName)) return false;
-                if (IsMember(siteName, dirName)) return false;
+                results = Query("SELECT * FROM IIsWebDirectorySetting WHERE Name = \'" + EscapeWql(siteName) + "/" + EscapeWql(dirName) + "\'");
+                foreach (ManagementObject dir in results) return false;
                 inParams = managementClass.GetMethodParameters("Create");
                 inParams["Type"] = "IIsWebDirectorySetting";
                 inParams["Container"] = siteName;
@@ -280,7 +285,8 @@ namespace WebHostTools
             {
                 ConnectClass("IIsWebVirtualDir");
                 if (!Exists(siteName)) return false;
-                if (IsMember(siteName, poolName)) return false;
+                results = Query("SELECT * FROM IIsApplicationPoolSetting WHERE Name = \'" + EscapeWql(siteName) + "/" + EscapeWql(poolName) + "\'");
+                foreach (ManagementObject pool in results) return false;
                 inParams = managementClass.GetMethodParameters("Create");
                 inParams["Type"] = "IIsApplicationPoolSetting";
                 inParams["Container"] = siteName;

@@ -57,11 +57,13 @@ namespace WebHostTools
         {
             Assert.True(sites.Create("shop"));
             Assert.True(sites.Create("blog", 80, "index.htm", new[] { "http://f/a.htm" }, "footer.htm"));
+            ManagementObject blog = sites.Query("SELECT * FROM IIsWebServerSetting WHERE ServerComment = 'blog'").Cast<ManagementObject>().Single();
+            Assert.Equal("80", ((ManagementBaseObject[])blog["ServerBindings"])[0]["Port"]);
             Assert.True(sites.Exists("blog"));
             Assert.False(sites.Create("shop"));
             Assert.True(sites.Update("blog", 8080, "home.htm", new[] { "http://f/c.htm" }, "footer.htm"));
-            string blog = Names("SELECT * FROM IIsWebServerSetting WHERE ServerComment = 'blog'").Single();
-            Assert.Equal(new[] { blog }, Names("SELECT * FROM IIsWebServerSetting WHERE DefaultDoc = 'home.htm'"));
+            Assert.Equal("8080", ((ManagementBaseObject[])blog["ServerBindings"])[0]["Port"]);
+            Assert.Equal(new[] { blog["Name"] }, Names("SELECT * FROM IIsWebServerSetting WHERE DefaultDoc = 'home.htm'"));
             Assert.True(sites.Remove("shop"));
             Assert.False(sites.Exists("shop"));
             Assert.False(sites.Remove("shop"));

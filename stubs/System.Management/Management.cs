@@ -16,7 +16,8 @@ namespace System.Management
 
     public class ManagementPath
     {
-        public ManagementPath(string path) { }
+        internal readonly string Path;
+        public ManagementPath(string path) { Path = path; }
     }
 
     public class ObjectQuery
@@ -60,7 +61,7 @@ namespace System.Management
             }
             ManagementObject created = new ManagementObject();
             created.CopyFrom(inParameters);
-            if (methodName == "CreateNewSite")
+            if (methodName == "CreateNewSite" && ClassName == "IIsWebService")
             {
                 created.ClassName = "IIsWebServerSetting";
                 created["Name"] = "W3SVC/" + ++siteCount;
@@ -88,7 +89,8 @@ namespace System.Management
 
     public class ManagementClass : ManagementObject
     {
-        public ManagementClass(ManagementScope scope, ManagementPath path, ObjectGetOptions options) { }
+        public ManagementClass(ManagementScope scope, ManagementPath path, ObjectGetOptions options) { ClassName = path.Path; }
+        public ManagementObject CreateInstance() { return new ManagementObject { ClassName = ClassName }; }
     }
 
     public class ManagementObjectCollection : IEnumerable
