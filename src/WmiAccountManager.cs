@@ -33,6 +33,12 @@ namespace WebHostTools
             if (value == null) return null;
             return value.Replace("\\", "\\\\").Replace("'", "\\'");
         }
+        private ManagementBaseObject[] ServerBindings(uint port)
+        {
+            ManagementObject binding = new ManagementClass(scope, new ManagementPath("ServerBinding"), null).CreateInstance();
+            binding["Port"] = port.ToString();
+            return new ManagementBaseObject[] { binding };
+        }
         public ManagementObjectCollection Query(string query, string className)
         {
             ConnectClass(className);
@@ -91,9 +97,7 @@ namespace WebHostTools
                 if (Exists(siteName)) return false;
                 inParams = managementClass.GetMethodParameters("CreateNewSite");
                 inParams["ServerComment"] = siteName;
-                ManagementObject binding = new ManagementClass(scope, new ManagementPath("ServerBinding"), null).CreateInstance();
-                binding["Port"] = bindings.ToString();
-                inParams["ServerBindings"] = new ManagementBaseObject[] { binding };
+                inParams["ServerBindings"] = ServerBindings(bindings);
                 inParams["DefaultDoc"] = defaultDoc;
                 inParams["DocFooterURL"] = footerUrls;
                 inParams["DefaultDocFooter"] = defaultFooter;
@@ -113,9 +117,7 @@ namespace WebHostTools
                 foreach (ManagementObject site in results)
                 {
                     inParams = site.GetMethodParameters("Set");
-                    ManagementObject binding = new ManagementClass(scope, new ManagementPath("ServerBinding"), null).CreateInstance();
-                    binding["Port"] = bindings.ToString();
-                    inParams["ServerBindings"] = new ManagementBaseObject[] { binding };
+                    inParams["ServerBindings"] = ServerBindings(bindings);
                     inParams["DefaultDoc"] = defaultDoc;
                     inParams["DocFooterURL"] = footerUrls;
                     inParams["DefaultDocFooter"] = defaultFooter;
