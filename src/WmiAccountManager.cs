@@ -89,7 +89,7 @@ namespace WebHostTools
                 return false;
             }
         }
-        public bool Create(string siteName, uint bindings, string defaultDoc, string[] footerUrls, string defaultFooter)
+        public bool Create(string siteName, uint port, string defaultDoc, string[] footerUrls, string defaultFooter)
         {
             try
             {
@@ -97,7 +97,7 @@ namespace WebHostTools
                 if (Exists(siteName)) return false;
                 inParams = managementClass.GetMethodParameters("CreateNewSite");
                 inParams["ServerComment"] = siteName;
-                inParams["ServerBindings"] = ServerBindings(bindings);
+                inParams["ServerBindings"] = ServerBindings(port);
                 inParams["DefaultDoc"] = defaultDoc;
                 inParams["DocFooterURL"] = footerUrls;
                 inParams["DefaultDocFooter"] = defaultFooter;
@@ -109,7 +109,7 @@ namespace WebHostTools
                 return false;
             }
         }
-        public bool Update(string siteName, uint bindings, string defaultDoc, string[] footerUrls, string defaultFooter)
+        public bool Update(string siteName, uint port, string defaultDoc, string[] footerUrls, string defaultFooter)
         {
             try
             {
@@ -117,7 +117,7 @@ namespace WebHostTools
                 foreach (ManagementObject site in results)
                 {
                     inParams = site.GetMethodParameters("Set");
-                    inParams["ServerBindings"] = ServerBindings(bindings);
+                    inParams["ServerBindings"] = ServerBindings(port);
                     inParams["DefaultDoc"] = defaultDoc;
                     inParams["DocFooterURL"] = footerUrls;
                     inParams["DefaultDocFooter"] = defaultFooter;
