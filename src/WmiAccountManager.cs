@@ -81,7 +81,7 @@ namespace WebHostTools
                 inParams = managementClass.GetMethodParameters("CreateNewSite");
                 inParams["ServerComment"] = siteName;
                 inParams["ServerAutoStart"] = 0;
-                ManagementBaseObject outParams = managementClass.InvokeMethod("CreateNewSite", inParams, null);
+                managementClass.InvokeMethod("CreateNewSite", inParams, null);
                 return true;
             }
             catch
@@ -101,7 +101,7 @@ namespace WebHostTools
                 inParams["DefaultDoc"] = defaultDoc;
                 inParams["DocFooterURL"] = footerUrls;
                 inParams["DefaultDocFooter"] = defaultFooter;
-                ManagementBaseObject outParams = managementClass.InvokeMethod("CreateNewSite", inParams, null);
+                managementClass.InvokeMethod("CreateNewSite", inParams, null);
                 return true;
             }
             catch
