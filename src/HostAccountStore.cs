@@ -16,7 +16,7 @@ namespace WebHostTools
         {
             try
             {
-                string startupPath=Application.StartupPath.ToString();
+                string startupPath=Application.StartupPath;
                 XmlDocument configDocument = new XmlDocument();
                 configDocument.Load(startupPath + string.Intern(TextTransform.ShiftChars("", 1411402049)));
 
